@@ -6,7 +6,6 @@ using System.Xml.XPath;
 using System.Xml.Schema;
 using System.CodeDom;
 using System.CodeDom.Compiler;
-using EapXmlValidation;
 
 namespace EapXmlRepository
 {
