@@ -238,7 +238,8 @@ namespace EapXmlRepository
     /// <summary>
     /// Walks both nodes up in step and compares element names at each level. The result is true
     /// only when every name matches and both chains reach a root at the same depth. A shorter chain
-    /// on either side gives false.
+    /// on either side gives false. A compositor node shares its parent's DocumentNode and is passed
+    /// over, so each step compares one element level on both sides.
     /// </summary>
     private bool DoTreesMatch(ParticleTreeNode compareFrom, ParticleTreeNode compareTo)
     {
@@ -246,6 +247,8 @@ namespace EapXmlRepository
       bool msgEnd = false;
       while ((sameTreeContext == true) && (msgEnd == false))
       {
+        compareFrom = SkipSharedDocumentNodes(compareFrom);
+        compareTo = SkipSharedDocumentNodes(compareTo);
         if (compareFrom.DocumentNode.Name != compareTo.DocumentNode.Name)
         {
           sameTreeContext = false;
@@ -266,6 +269,15 @@ namespace EapXmlRepository
         }
       }
       return sameTreeContext;
+    }
+
+    private static ParticleTreeNode SkipSharedDocumentNodes(ParticleTreeNode treeNode)
+    {
+      while ((treeNode.ParentNode != null) && (treeNode.DocumentNode == treeNode.ParentNode.DocumentNode))
+      {
+        treeNode = treeNode.ParentNode;
+      }
+      return treeNode;
     }
 
     /// <summary>
@@ -890,9 +902,9 @@ namespace EapXmlRepository
     {
       bool added = false;
       ParticleTreeNode addedNode = null;
-      // An empty id means the main document root; any other id selects a sub-document. If no
-      // sub-document has that id, nothing is added and the add fails.
-      if (subDocumentName.Equals(String.Empty))
+      // An empty id, or the root's own id, means the main document root; any other id selects a
+      // sub-document. If no sub-document has that id, nothing is added and the add fails.
+      if ((subDocumentName.Length == 0) || (subDocumentName.Equals(RootPackageDocument.DocumentId)))
       {
         added = RootPackageDocument.AddNodeToDoc(contextInstruct.ContextElementName, out addedNode);
       }
