@@ -134,6 +134,14 @@ namespace EapXmlRepository
             return pVal;
         }
 
+        /// <summary>
+        /// The Parameter values, keyed by ParameterType.
+        /// </summary>
+        public IReadOnlyDictionary<string, string> Parameters
+        {
+            get { return paramMap; }
+        }
+
         public string HintType { get; set; }
 
         public string HintName { get; set; }
