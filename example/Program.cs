@@ -34,9 +34,7 @@ namespace EapXmlRepository.Example
             Console.WriteLine("Value hints:");
             foreach (KeyValuePair<string, ValueHint> hint in creator.GetValueHints())
             {
-                string parameters = string.Join(", ", hint.Value.Parameters.Select(p => p.Key + "=" + p.Value));
-                Console.WriteLine("  " + hint.Key + " (" + hint.Value.HintType + ")" +
-                                  (parameters.Length > 0 ? " " + parameters : string.Empty));
+                Console.WriteLine("  " + hint.Key + " (" + hint.Value.HintType + ")");
             }
 
             var resolved = new Dictionary<string, ValueHint>();

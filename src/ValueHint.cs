@@ -134,14 +134,6 @@ namespace EapXmlRepository
             return pVal;
         }
 
-        /// <summary>
-        /// The Parameter values, keyed by ParameterType.
-        /// </summary>
-        public IReadOnlyDictionary<string, string> Parameters
-        {
-            get { return paramMap; }
-        }
-
         public string HintType { get; set; }
 
         public string HintName { get; set; }
