@@ -573,8 +573,8 @@ namespace EapXmlRepository
       Dictionary<string, ValueHint> hintsReturn = new Dictionary<string, ValueHint>();
       foreach (KeyValuePair<string, ValueNodeInstruction> pair in unresolvedHints)
       {
-        // HintType is compared case-sensitively here. A null HintType throws.
-        if (pair.Value.DerivedValueHint.HintType.Equals(hintType))
+        // HintType is compared case-sensitively here. A null HintType matches no type.
+        if (string.Equals(pair.Value.DerivedValueHint.HintType, hintType))
         {
           hintsReturn.Add(pair.Key, pair.Value.DerivedValueHint);
         }

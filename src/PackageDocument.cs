@@ -274,7 +274,7 @@ namespace EapXmlRepository
                                     // Inside a sub-document, NodeName keys also get the context
                                     // element name so they line up with keys built from the
                                     // instruction's context list.
-                                    if (new1.DerivedValueHint.HintType.Equals(ValueHint.NodeNameHint) && AddContextInstruction != null)
+                                    if (ValueHint.NodeNameHint.Equals(new1.DerivedValueHint.HintType) && AddContextInstruction != null)
                                     {
                                         new1.DerivedValueHint.HintName += AddContextInstruction.ContextElementName.Name;
                                     }

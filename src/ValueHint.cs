@@ -67,22 +67,23 @@ namespace EapXmlRepository
                     else if (derivedValNav.LocalName.Equals(ParameterElement))
                     {
                         string tmpValue = derivedValNav.Value;
-                        // The move result is unchecked; without a ParameterType attribute the
-                        // navigator stays on the element and its own text becomes the key. A
+                        // A Parameter without a ParameterType attribute is passed over. A
                         // repeated key makes Add throw.
-                        derivedValNav.MoveToAttribute(ParameterTypeAttribute, creatorUri);
-                        paramMap.Add(derivedValNav.Value, tmpValue);
-                        derivedValNav.MoveToParent();
+                        if (derivedValNav.MoveToAttribute(ParameterTypeAttribute, creatorUri))
+                        {
+                            paramMap.Add(derivedValNav.Value, tmpValue);
+                            derivedValNav.MoveToParent();
+                        }
                     }
                 } while (derivedValNav.MoveToNext(XPathNodeType.Element));
 
-                // HintType is null when no Hint carried a HintType attribute, and Equals on it
-                // throws.
-                if (HintType.Equals(PackagerCreatedValueType))
+                // HintType is null when no Hint carried a HintType attribute; nothing is
+                // generated then.
+                if (PackagerCreatedValueType.Equals(HintType))
                 {
                     GeneratePackagerValue();
                 }
-                else if (HintType.Equals(PackagerCreatedHintType))
+                else if (PackagerCreatedHintType.Equals(HintType))
                 {
                     GeneratePackagerHint(parentInstruction);
                 }

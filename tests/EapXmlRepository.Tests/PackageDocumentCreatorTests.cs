@@ -133,6 +133,23 @@ namespace EapXmlRepository.Tests
         }
 
         [Fact]
+        public void ValueHint_DerivedValueReadsOnlyItsOwnHintAndTypedParameters()
+        {
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml("<v xmlns='urn:p'><DerivedValue><Parameter ParameterType='Content'>c</Parameter></DerivedValue>" +
+                "<DerivedValue><Hint HintType='StringType'>Own</Hint><Parameter>untyped</Parameter></DerivedValue>" +
+                "<Hint HintType='StringType'>Sibling</Hint></v>");
+
+            var parametersOnly = new ValueHint(doc.DocumentElement.ChildNodes[0].CreateNavigator(), string.Empty, null, null);
+            Assert.Null(parametersOnly.HintType);
+            Assert.Equal("c", parametersOnly.GetParameterValue("Content"));
+
+            var hint = new ValueHint(doc.DocumentElement.ChildNodes[1].CreateNavigator(), string.Empty, null, null);
+            Assert.Equal("Own", hint.HintName);
+            Assert.Null(hint.GetParameterValue("untyped"));
+        }
+
+        [Fact]
         public void ResolveAndFinalize_WritesValuesByFormat()
         {
             XElement root = Finalize(Create("OrderRequest", null), RequestValues);
