@@ -1,6 +1,7 @@
 using System;
 using Xml = System.Xml;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.XPath;
 using Schema = System.Xml.Schema;
 using XmlLinq = System.Xml.Linq;
@@ -294,11 +295,11 @@ namespace EapXmlRepository
             var removeAt = new List<Schema.XmlSchema>();
 
             // Any schema in the incoming set whose target namespace is already in the document's
-            // Schemas is removed, so Schemas.Add does not see the same namespace twice. A schema
-            // with a null TargetNamespace throws here.
+            // Schemas is removed, so Schemas.Add does not see the same namespace twice. Schemas
+            // without a target namespace share the absent namespace.
             foreach (Schema.XmlSchema schema in set.Schemas())
                 foreach (Schema.XmlSchema list in Schemas.Schemas())
-                    if (schema.TargetNamespace.Equals(list.TargetNamespace)) {
+                    if (string.Equals(schema.TargetNamespace, list.TargetNamespace)) {
                         removeAt.Add(schema);
                         break;
                     }
@@ -339,7 +340,8 @@ namespace EapXmlRepository
 
             foreach (Schema.XmlSchema schema in Schemas.Schemas()) {
 
-                if (schema.TargetNamespace.Equals(uri)) {
+                // A schema without a target namespace is found by an empty URI.
+                if ((schema.TargetNamespace ?? string.Empty).Equals(uri)) {
 
                     searchSchema = schema;
                     break;
@@ -471,7 +473,10 @@ namespace EapXmlRepository
 
                 var xPath = CreateXPathToParticle(rootContext.SchemaParticle as Schema.XmlSchemaParticle, currentNode);
 
-                Xml.XmlNodeList existingNodes = rootContext.DocumentNode.SelectNodes(xPath, nsMgr);
+                // Only the instances under this parent count; the path also matches those under
+                // other instances of a repeated parent.
+                List<Xml.XmlNode>? existingNodes = rootContext.DocumentNode.SelectNodes(xPath, nsMgr)?.Cast<Xml.XmlNode>()
+                    .Where(n => n.ParentNode == currentNode.ParentNode.DocumentNode).ToList();
 
                 // In an xs:all group each element may occur at most once, so a second instance is
                 // rejected.

@@ -140,6 +140,17 @@ namespace EapXmlRepository.Tests
         }
 
         [Fact]
+        public void IntegrateSchemaIntoSet_TakesASchemaWithoutNamespaceWhoseNodesJoinByEmptyUri()
+        {
+            var doc = EmptyOrder();
+            doc.IntegrateSchemaIntoSet(this, "NoNamespace.xsd", null, out _, out _);
+            doc.AddNodeToDoc("Ext", out var ext);
+
+            Assert.True(doc.JoinUnqualifiedNodeToDoc(new XmlQualifiedName("Flag", string.Empty), string.Empty, ext, out var flag));
+            Assert.Same(ext.DocumentNode, ((XmlAttribute)flag.DocumentNode).OwnerElement);
+        }
+
+        [Fact]
         public void AddNodeValueToDoc_PlacesElementsAndAttributesInSchemaOrder()
         {
             var doc = EmptyOrder();
@@ -165,6 +176,21 @@ namespace EapXmlRepository.Tests
 
             Assert.Equal(new[] { "Item", "Item", "Item", "Note" }, ChildNames(doc.DocumentElement));
             Assert.Equal("ab", doc.DocumentElement.FirstChild.InnerText);
+        }
+
+        [Fact]
+        public void AddRepeatedElement_StaysUnderItsOwnInstanceOfARepeatedParent()
+        {
+            var doc = new EapXmlDocument();
+            doc.LoadEmptyDocument(new PackageDocumentCreator("any"), "Request", "Message.xsd");
+            doc.AddNodeToDoc("Section", out var first);
+            doc.AddNodeToDoc("Section", out var second);
+            doc.InsertNode(new XmlQualifiedName("Line", "msg"), first, out var line);
+            doc.InsertNodeValue("Line", second, "b");
+
+            Assert.True(doc.AddRepeatedElement(line, out _));
+            Assert.Equal(new[] { "Line", "Line" }, ChildNames(first.DocumentNode));
+            Assert.Equal("b", second.DocumentNode.InnerText);
         }
 
         [Fact]
