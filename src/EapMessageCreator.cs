@@ -283,8 +283,8 @@ namespace EapXmlRepository
     /// <summary>
     /// This is the name-and-tree-node form of the context test. It is true only when newName
     /// matches the outermost unresolved context and the parent chain of nodeValue matches, name by
-    /// name, the chain of the innermost resolved context. With no resolved context or a null node
-    /// the result is false.
+    /// name, the chain of the innermost resolved context; compositor nodes are passed over as in
+    /// DoTreesMatch. With no resolved context or a null node the result is false.
     /// </summary>
     public bool IsSameInstructionContext(XmlQualifiedName newName, ParticleTreeNode nodeValue)
     {
@@ -308,6 +308,8 @@ namespace EapXmlRepository
         ParticleTreeNode testCompareNode = nodeValue.ParentNode;
         while ((sameContext == true) && (msgEnd == false))
         {
+          testNode = SkipSharedDocumentNodes(testNode);
+          testCompareNode = SkipSharedDocumentNodes(testCompareNode);
           if (testNode.DocumentNode.Name != testCompareNode.DocumentNode.Name)
           {
             sameContext = false;
@@ -769,7 +771,7 @@ namespace EapXmlRepository
             // chain is pointed at the new node so it is not created twice.
             foreach (ValueNodeInstruction instruction in valueNodeInstructions)
             {
-              if ((instruction != docInstruction) && (instruction.IsSameInstructionContext(docInstruction.QualifiedNodeName, lastContext.ContextTreeNode)))
+              if ((instruction != docInstruction) && (instruction.IsSameInstructionContext(docInstruction.QualifiedNodeName, addedNode)))
               {
                 instruction.SetSameInstructionContext(addedNode);
               }

@@ -163,15 +163,14 @@ namespace EapXmlRepository
         }
 
         /// <summary>
-        /// Returns null when the DocumentId attribute exists but does not match. The match here is
-        /// a substring test, unlike the exact list test in MeetsDependency, so "Doc1" also matches
-        /// "Doc10".
+        /// Returns null when the DocumentId attribute exists but its space-separated list does not
+        /// name the root document exactly, the same test as MeetsDependency.
         /// </summary>
         private string GetDependentValue(XPathNavigator valNav)
         {
             string retVal = null;
             var hasRootDependency = valNav.MoveToAttribute("DocumentId", PkgDescriptionDocDefaultUri);
-            if (hasRootDependency && valNav.Value.Contains(RootDocumentId))
+            if (hasRootDependency && new List<string>(valNav.Value.Split(' ')).Contains(RootDocumentId))
             {
                 // Leaves the navigator on the attribute when there is no match.
                 valNav.MoveToParent();
@@ -216,9 +215,8 @@ namespace EapXmlRepository
                         DocumentInstructionElement) + PkgDescPathBuilder.AttributeSearchString(
                             "ComponentId", true, instructionRef);
                     XPathNavigator instructionNav = refInstructionNav.SelectSingleNode(xPath, PkgDescNsMgr);
-                    // A reference to a missing component returns null, and MeetsDependency on null
-                    // throws.
-                    if (MeetsDependency(instructionNav))
+                    // A reference to a missing component returns null and is passed over.
+                    if (instructionNav != null && MeetsDependency(instructionNav))
                     {
                         ProcessDocumentInstruction(instructionNav, toAdd, unresolvedHints);
                     }

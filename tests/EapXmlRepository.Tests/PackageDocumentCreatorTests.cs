@@ -75,6 +75,9 @@ namespace EapXmlRepository.Tests
             XElement response = Finalize(failed, new Dictionary<string, object>());
             Assert.Equal("Order failed", response.Element(Msg + "Body").Element(Msg + "Section").Element(Msg + "Title").Value);
             Assert.Null(Finalize(Create("OrderResponse", null), new Dictionary<string, object>()).Element(Msg + "Body"));
+
+            Assert.Equal(Msg + "Request", Finalize(Create("OrderStatus", null), new Dictionary<string, object>()).Name);
+            Assert.Equal(Msg + "Response", Finalize(Create("OrderStatus", "Reply"), new Dictionary<string, object>()).Name);
         }
 
         [Fact]
@@ -86,6 +89,11 @@ namespace EapXmlRepository.Tests
             Assert.Empty(creator.GetFailedElementNames());
             XElement section = Assert.Single(body.Elements());
             Assert.Equal(new[] { "Order 7", "2 books", "1 paper" }, section.Elements().Select(e => e.Value));
+
+            var status = Create("OrderStatus", null);
+            section = Assert.Single(Finalize(status, new Dictionary<string, object>()).Element(Msg + "Body").Elements());
+            Assert.Empty(status.GetFailedElementNames());
+            Assert.Equal("Shipped", section.Element(Msg + "Title").Value);
         }
 
         [Fact]
