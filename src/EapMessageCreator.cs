@@ -575,7 +575,7 @@ namespace EapXmlRepository
       Dictionary<string, ValueHint> hintsReturn = new Dictionary<string, ValueHint>();
       foreach (KeyValuePair<string, ValueNodeInstruction> pair in unresolvedHints)
       {
-        // HintType is compared case-sensitively here. A null HintType matches no type.
+        // HintType is compared case-sensitively here. A null HintType matches only a null type.
         if (string.Equals(pair.Value.DerivedValueHint.HintType, hintType))
         {
           hintsReturn.Add(pair.Key, pair.Value.DerivedValueHint);
