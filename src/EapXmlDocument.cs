@@ -693,9 +693,9 @@ namespace EapXmlRepository
         /// <summary>
         /// Get an XDocument linq document from the xml document
         /// </summary>
-        public EapXDocument ToXDocument
+        public XmlLinq.XDocument ToXDocument
         {
-            get { return EapXDocument.Load(new Xml.XmlNodeReader(this)); }
+            get { return XmlLinq.XDocument.Load(new Xml.XmlNodeReader(this)); }
         }
 
         protected void SetDefaultNamespace(Schema.XmlSchemaSet schemas, out string? defaultUri)

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Xml;
+using System.Xml.Linq;
 using System.Xml.Schema;
 using Xunit;
 
@@ -292,7 +293,7 @@ namespace EapXmlRepository.Tests
             var doc = EmptyOrder();
             doc.AddNodeValueToDoc("Id", "7");
 
-            EapXDocument linq = doc.ToXDocument;
+            XDocument linq = doc.ToXDocument;
             Assert.Equal("{urn:order}Order", linq.Root.Name.ToString());
             Assert.Equal("7", linq.Root.Value);
         }
