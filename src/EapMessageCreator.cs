@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Resources;
 using System.Xml;
 using System.Xml.XPath;
-using System.Xml.Schema;
-using System.CodeDom;
-using System.CodeDom.Compiler;
 
 namespace EapXmlRepository
 {
