@@ -140,7 +140,7 @@ namespace EapXmlRepository
       }
       else
       {
-        if (valnav.MoveToAttribute("ValueFormat", creatorUri))
+        if (valnav.MoveToAttribute(ValueFormatAttribute, creatorUri))
         {
           ValueFormat = valnav.Value;
           valnav.MoveToParent();
@@ -460,7 +460,7 @@ namespace EapXmlRepository
 
     public List<ContextNodeInstruction> ContextInstructionList { get; } = new List<ContextNodeInstruction>();
 
-    public string ValueFormat { get; private set; } = "text";
+    public string ValueFormat { get; private set; } = TextFormatValue;
 
     public string SearchUri { get; private set; } = string.Empty;
   }
@@ -1014,7 +1014,7 @@ namespace EapXmlRepository
         //
         //  this assumes the value is in mco format and is coming from a service that might
         //  pass an mco:Response...
-        if (valInstruct.ValueFormat.Equals("mcoxml"))
+        if (valInstruct.ValueFormat.Equals(ValueNodeInstruction.McoXmlFormatValue))
         {
           if (context.DocumentNode.ParentNode != null)
           {
@@ -1032,7 +1032,7 @@ namespace EapXmlRepository
           // A hint of type ArrayListType, matched without regard to case, is also treated as
           // markup. All other values are set as text and escaped.
           if ((valInstruct.DerivedValueHint.HintType != null) &&
-              ((string.Compare(valInstruct.DerivedValueHint.HintType, "ArrayListType",
+              ((string.Compare(valInstruct.DerivedValueHint.HintType, ValueHint.ArrayListType,
                                StringComparison.OrdinalIgnoreCase) == 0)))
           {
             context.DocumentNode.InnerXml = value;

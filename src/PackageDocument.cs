@@ -67,7 +67,7 @@ namespace EapXmlRepository
                 {
                     string compRef = subDocNav.Value;
                     xPath = PkgDescPathBuilder.QualifiedXPath(false, SubDocumentElement) +
-                            PkgDescPathBuilder.AttributeSearchString("ComponentId", true, compRef);
+                            PkgDescPathBuilder.AttributeSearchString(PackageDocumentCreator.ComponentIdAttribute, true, compRef);
                     // A missing referenced component gives null here; AddSubDocuments skips null
                     // entries.
                     XPathNavigator subDocNode = compNav.SelectSingleNode(xPath, PkgDescNsMgr);
@@ -107,7 +107,7 @@ namespace EapXmlRepository
         public bool MeetsDependency(XPathNavigator depNav)
         {
             var hasRootDependency = true;
-            if (depNav.MoveToAttribute("DocumentId", PkgDescriptionDocDefaultUri))
+            if (depNav.MoveToAttribute(PackageDocumentCreator.DocumentIdAttribute, PkgDescriptionDocDefaultUri))
             {
                 var docIdList = new List<string>(depNav.Value.Split(' '));
                 if (!docIdList.Contains(RootDocumentId))
@@ -168,7 +168,7 @@ namespace EapXmlRepository
         private string GetDependentValue(XPathNavigator valNav)
         {
             string retVal = null;
-            var hasRootDependency = valNav.MoveToAttribute("DocumentId", PkgDescriptionDocDefaultUri);
+            var hasRootDependency = valNav.MoveToAttribute(PackageDocumentCreator.DocumentIdAttribute, PkgDescriptionDocDefaultUri);
             if (hasRootDependency && new List<string>(valNav.Value.Split(' ')).Contains(RootDocumentId))
             {
                 // Leaves the navigator on the attribute when there is no match.
@@ -210,9 +210,9 @@ namespace EapXmlRepository
                 if (MeetsDependency(refInstructionNav))
                 {
                     string instructionRef = refInstructionNav.Value;
-                    string xPath = PkgDescPathBuilder.QualifiedXPathRecursiveDescendant(true, "ReusableComponents",
+                    string xPath = PkgDescPathBuilder.QualifiedXPathRecursiveDescendant(true, PackageDocumentCreator.ReusableComponentsElement,
                         DocumentInstructionElement) + PkgDescPathBuilder.AttributeSearchString(
-                            "ComponentId", true, instructionRef);
+                            PackageDocumentCreator.ComponentIdAttribute, true, instructionRef);
                     XPathNavigator instructionNav = refInstructionNav.SelectSingleNode(xPath, PkgDescNsMgr);
                     // A reference to a missing component returns null and is passed over.
                     if (instructionNav != null && MeetsDependency(instructionNav))

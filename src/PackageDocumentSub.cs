@@ -124,7 +124,7 @@ namespace EapXmlRepository
                     {
                         // A scope element holds the root as a forced child; a join element is
                         // joined to the root instead.
-                        if (string.Equals(addContextInstruction.ContextElementAddType, "ScopeElementName"))
+                        if (string.Equals(addContextInstruction.ContextElementAddType, ValueNodeInstruction.ScopeElementNameElement))
                         {
                             replacedRoot = CreatedXmlDoc.InsertNodeForce(rootQName, addContextInstruction.ContextTreeNode, 
                                 out newTreeNode);
@@ -159,10 +159,10 @@ namespace EapXmlRepository
         {
             tmpInstruct = null;
             XPathNavigator addNav = contextNav.CreateNavigator();
-            bool hasScopeElement = addNav.MoveToChild("ScopeElementName", PkgDescriptionDocDefaultUri);
+            bool hasScopeElement = addNav.MoveToChild(ValueNodeInstruction.ScopeElementNameElement, PkgDescriptionDocDefaultUri);
             if (!hasScopeElement)
             {
-                hasScopeElement = addNav.MoveToChild("JoinElementName", PkgDescriptionDocDefaultUri);
+                hasScopeElement = addNav.MoveToChild(ValueNodeInstruction.JoinElementNameElement, PkgDescriptionDocDefaultUri);
             }
 
             if (hasScopeElement)
@@ -172,7 +172,7 @@ namespace EapXmlRepository
                 string scopedUri = null;
                 if (addNav.MoveToNext())
                 {
-                    if (addNav.LocalName.Equals("ScopeElementUri") || addNav.LocalName.Equals("JoinElementUri"))
+                    if (addNav.LocalName.Equals(ValueNodeInstruction.ScopeElementUriElement) || addNav.LocalName.Equals(ValueNodeInstruction.JoinElementUriElement))
                     {
                         if (addNav.Value != null)
                         {
@@ -202,7 +202,7 @@ namespace EapXmlRepository
             bool retVal;
             // When docRootTreeNode is null, addContextInstruction must be set or this throws.
             if (docRootTreeNode != null || string.Equals(
-                    addContextInstruction.ContextElementAddType, "ScopeElementName"))
+                    addContextInstruction.ContextElementAddType, ValueNodeInstruction.ScopeElementNameElement))
             {
                 retVal = CreatedXmlDoc.InsertNode(nodeName, InsertionTreeNode, out newNodeContext);
             }
