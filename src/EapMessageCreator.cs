@@ -337,8 +337,7 @@ namespace EapXmlRepository
     // return first context instruction that has not been resolved
     public ContextNodeInstruction GetFirstInstructionNeedingContext()
     {
-      bool isRoot;
-      return GetFirstInstructionNeedingContext(out isRoot);
+      return GetFirstInstructionNeedingContext(out _);
     }
 
     // return first context instruction that has not been resolved
@@ -786,7 +785,6 @@ namespace EapXmlRepository
       if (!added)
       {
         failedAdd.Add(docInstruction.QualifiedNodeName.ToString());
-        return;
       }
     }
 

@@ -169,8 +169,7 @@ namespace EapXmlRepository
                 for (int i = 0; i < schemaStrings.Length; i++)
                     schemaData[i] = new IO.StringReader(schemaStrings[i]);
 
-                var readers = schemaData as IO.TextReader[];
-                var schemaSet = LoadAndCompileSchemaSet(out _, out _, readers);
+                var schemaSet = LoadAndCompileSchemaSet(out _, out _, schemaData);
                 xmlStringData = new IO.StringReader(xmlString);
                 ReadAndValidateXmlInput(xmlStringData, schemaSet);
             }
@@ -770,8 +769,7 @@ namespace EapXmlRepository
                 for (int i = 0; i < schemaStrings.Length; i++)
                     schemaData[i] = new IO.StringReader(schemaStrings[i]);
 
-                var readers = schemaData as IO.TextReader[];
-                schemaSet = LoadAndCompileSchemaSet(out _, out _, readers);
+                schemaSet = LoadAndCompileSchemaSet(out _, out _, schemaData);
             }
 
             catch (System.Exception ex) when (EapXml.HandledDocumentException(ex)) {

@@ -35,8 +35,7 @@ namespace EapXmlRepository
             CreatedXmlDoc.LoadEmptyDocument(this, rootElement, schemaFile);
             foreach (string addSchema in additionalSchema)
             {
-                string valPrefix, valSchemaName;
-                CreatedXmlDoc.IntegrateSchemaIntoSet(this, addSchema, null, out valPrefix, out valSchemaName);
+                CreatedXmlDoc.IntegrateSchemaIntoSet(this, addSchema, null, out _, out _);
             }
             AddSubDocuments(reusableComponentNav);
         }

@@ -67,8 +67,7 @@ namespace EapXmlRepository
 
                 foreach (string addSchema in additionalSchema)
                 {
-                    string valPrefix, valSchemaName;
-                    CreatedXmlDoc.IntegrateSchemaIntoSet(this, addSchema, null, out valPrefix, out valSchemaName);
+                    CreatedXmlDoc.IntegrateSchemaIntoSet(this, addSchema, null, out _, out _);
                 }
 
                 // package rules indicate joins stored in parent subdoc
