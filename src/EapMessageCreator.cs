@@ -170,21 +170,21 @@ namespace EapXmlRepository
       bool sameContext = true;
       ContextNodeInstruction firstInstructionNeedingContext = GetFirstInstructionNeedingContext();
       ContextNodeInstruction lastResolvedInstruction = GetLastResolvedInstruction();
-      ContextNodeInstruction testLastUnresolvedInstruction = testInstruction.GetLastResolvedInstruction();
+      ContextNodeInstruction testLastResolvedInstruction = testInstruction.GetLastResolvedInstruction();
 
       if (firstInstructionNeedingContext == null)  // test against self - there are no context 
       {
         sameContext = false;                       // instructions needing resolution
       }
-      else if (testLastUnresolvedInstruction.ContextElementName != firstInstructionNeedingContext.ContextElementName)
+      else if (testLastResolvedInstruction.ContextElementName != firstInstructionNeedingContext.ContextElementName)
       {
         sameContext = false;
       }
         // compare tree context
-      else if ((lastResolvedInstruction != null)  && (testLastUnresolvedInstruction.ContextTreeNode != null))
+      else if ((lastResolvedInstruction != null)  && (testLastResolvedInstruction.ContextTreeNode != null))
       {
         ParticleTreeNode testNode = lastResolvedInstruction.ContextTreeNode;
-        ParticleTreeNode testCompareNode = testLastUnresolvedInstruction.ContextTreeNode.ParentNode;
+        ParticleTreeNode testCompareNode = testLastResolvedInstruction.ContextTreeNode.ParentNode;
 
         sameContext = DoTreesMatch(testNode, testCompareNode);
       }
@@ -653,28 +653,28 @@ namespace EapXmlRepository
       {
         // Incomplete instructions are taken first, so their context elements exist before the
         // instructions already carrying full context are written.
-        ValueNodeInstruction valuenInstruct = GetNextInstruction();
-        if (!valuenInstruct.HasCompleteContext)
+        ValueNodeInstruction valueInstruct = GetNextInstruction();
+        if (!valueInstruct.HasCompleteContext)
         {
-          AddContextElements(valuenInstruct);
+          AddContextElements(valueInstruct);
         }
         // An instruction that is still incomplete after AddContextElements had a context add fail,
         // so it is reported rather than written.
-        if ((valuenInstruct.HasCompleteContext) && (!valuenInstruct.IsRootElement))
+        if ((valueInstruct.HasCompleteContext) && (!valueInstruct.IsRootElement))
         {
-          AddValueElementToDoc(valuenInstruct);
+          AddValueElementToDoc(valueInstruct);
         }
-        else if (valuenInstruct.IsRootElement)
+        else if (valueInstruct.IsRootElement)
         {
-          AddNodeValueToDocRoot(valuenInstruct);
+          AddNodeValueToDocRoot(valueInstruct);
         }
         else
         {
-          failedAdd.Add(valuenInstruct.QualifiedNodeName + " - failed context add");
+          failedAdd.Add(valueInstruct.QualifiedNodeName + " - failed context add");
         }
         // List.Remove is a no-op when an earlier step has already removed this instruction, for
         // example after a failed context add or a root add.
-        valueNodeInstructions.Remove(valuenInstruct);
+        valueNodeInstructions.Remove(valueInstruct);
       }
 
       foreach (KeyValuePair<string, PackageDocumentSub> psubPair in RootPackageDocument.SubDocuments)

@@ -297,8 +297,8 @@ namespace EapXmlRepository
             // Schemas is removed, so Schemas.Add does not see the same namespace twice. Schemas
             // without a target namespace share the absent namespace.
             foreach (Schema.XmlSchema schema in set.Schemas())
-                foreach (Schema.XmlSchema list in Schemas.Schemas())
-                    if (string.Equals(schema.TargetNamespace, list.TargetNamespace)) {
+                foreach (Schema.XmlSchema existing in Schemas.Schemas())
+                    if (string.Equals(schema.TargetNamespace, existing.TargetNamespace)) {
                         removeAt.Add(schema);
                         break;
                     }
@@ -897,21 +897,21 @@ namespace EapXmlRepository
 
         private bool NodeExistsInDocument(ParticleTreeNode partNode)
         {
-            bool RetVal;
+            bool retVal;
             string insertPoint = CreateXPathToParticle(DocumentRootParticle, partNode);
 
             Xml.XmlNodeList? lastInsert = DocumentElement?.SelectNodes(insertPoint, nsMgr);
 
             if (lastInsert != null && lastInsert.Count > 0) {
-                RetVal = true;
+                retVal = true;
                 Xml.XmlNode lastNode = lastInsert[lastInsert.Count - 1];
                 partNode.DocumentNode = lastNode;
             }
 
             else
-                RetVal = false;
+                retVal = false;
 
-            return RetVal;
+            return retVal;
         }
 
         /// <summary>
@@ -1262,14 +1262,14 @@ namespace EapXmlRepository
 
             if (found && node.SchemaParticle != null) {
 
-                var iterate = insertionPoint.SchemaParticle as Schema.XmlSchemaElement;
+                var insertionElement = insertionPoint.SchemaParticle as Schema.XmlSchemaElement;
                 // The search yields a fresh schema chain that has no document nodes. Re-parenting
                 // at the ancestor with insertionPoint's name attaches the chain to the existing
                 // document node, so creation stops there instead of matching the first occurrence.
                 for (var par = node; par.ParentNode != null; par = par.ParentNode) {
 
                     var parent = par.ParentNode.SchemaParticle as Schema.XmlSchemaElement;
-                    if (parent != null && iterate != null && parent.QualifiedName.Equals(iterate.QualifiedName)) {
+                    if (parent != null && insertionElement != null && parent.QualifiedName.Equals(insertionElement.QualifiedName)) {
 
                         par.ParentNode = insertionPoint;
                         break;
@@ -1300,11 +1300,11 @@ namespace EapXmlRepository
 
             if (found && node.SchemaParticle != null) {
 
-                var iterate = insertionPoint.SchemaParticle as Schema.XmlSchemaElement;
+                var insertionElement = insertionPoint.SchemaParticle as Schema.XmlSchemaElement;
                 for (var par = node; par.ParentNode != null; par = par.ParentNode) {
 
                     var parent = par.ParentNode.SchemaParticle as Schema.XmlSchemaElement;
-                    if (parent != null && iterate != null && parent.QualifiedName.Equals(iterate.QualifiedName)) {
+                    if (parent != null && insertionElement != null && parent.QualifiedName.Equals(insertionElement.QualifiedName)) {
 
                         par.ParentNode = insertionPoint;
                         break;
@@ -1381,14 +1381,13 @@ namespace EapXmlRepository
 
             if (success && newNodeParticle.SchemaParticle != null) {
 
-                ParticleTreeNode leafNode;
-                // Climbs to the topmost node of the found chain. Despite its name, leafNode ends
-                // up as the chain's root.
-                for (leafNode = newNodeParticle; leafNode.ParentNode != null; leafNode = leafNode.ParentNode) { }
+                ParticleTreeNode topNode;
+                // Climbs to the topmost node of the found chain, its root.
+                for (topNode = newNodeParticle; topNode.ParentNode != null; topNode = topNode.ParentNode) { }
 
-                if (AnyNodeAllowedForParticle(insertionContext, leafNode)) {
+                if (AnyNodeAllowedForParticle(insertionContext, topNode)) {
 
-                    leafNode.ParentNode = insertionContext;
+                    topNode.ParentNode = insertionContext;
                     // Makes InsertNodeInDocument append the grafted node directly, because it has
                     // no position in the parent's own content model.
                     newNodeParticle.IsAppendedParent = true;
@@ -1454,10 +1453,10 @@ namespace EapXmlRepository
 
                     // Only xs:any items placed directly in a top-level sequence are recognised.
                     // Wildcards inside choice, all or nested groups do not permit a join.
-                    var element = ct.Particle as Schema.XmlSchemaSequence;
-                    if (element != null)
+                    var sequence = ct.Particle as Schema.XmlSchemaSequence;
+                    if (sequence != null)
 
-                        foreach (Schema.XmlSchemaObject obj in element.Items)
+                        foreach (Schema.XmlSchemaObject obj in sequence.Items)
                             if (obj is Schema.XmlSchemaAny) {
 
                                 success = true;
@@ -1473,8 +1472,8 @@ namespace EapXmlRepository
         {
             Schema.XmlSchemaGroup grp = null;
 
-            foreach (Schema.XmlSchema set in Schemas.Schemas()) {
-                grp = (Schema.XmlSchemaGroup)set.Groups[groupName];
+            foreach (Schema.XmlSchema schema in Schemas.Schemas()) {
+                grp = (Schema.XmlSchemaGroup)schema.Groups[groupName];
 
                 if (grp != null)
                     break;

@@ -193,11 +193,11 @@ namespace EapXmlRepository
         {
             XPathNodeIterator docInstNav = DocumentRootNavigator.Select(PkgDescPathBuilder.QualifiedXPath(
                 false, DocumentInstructionElement), PkgDescNsMgr);
-            foreach (XPathNavigator subDocNav in docInstNav)
+            foreach (XPathNavigator docInstructionNav in docInstNav)
             {
-                if (MeetsDependency(subDocNav))
+                if (MeetsDependency(docInstructionNav))
                 {
-                    ProcessDocumentInstruction(subDocNav, toAdd, unresolvedHints);
+                    ProcessDocumentInstruction(docInstructionNav, toAdd, unresolvedHints);
                 }
             }
 
@@ -263,20 +263,20 @@ namespace EapXmlRepository
                     {
                         if (MeetsDependency(valInstruction))
                         {
-                            foreach (ValueNodeInstruction new1 in instNavItems)
+                            foreach (ValueNodeInstruction nodeInstruction in instNavItems)
                             {
-                                valueSet = new1.AddValue(valInstruction, PkgDescriptionDocDefaultUri, DocumentId);
-                                if (new1.NeedsValue)
+                                valueSet = nodeInstruction.AddValue(valInstruction, PkgDescriptionDocDefaultUri, DocumentId);
+                                if (nodeInstruction.NeedsValue)
                                 {
                                     // Inside a sub-document, NodeName keys also get the context
                                     // element name so they line up with keys built from the
                                     // instruction's context list.
-                                    if (ValueHint.NodeNameHint.Equals(new1.DerivedValueHint.HintType) && AddContextInstruction != null)
+                                    if (ValueHint.NodeNameHint.Equals(nodeInstruction.DerivedValueHint.HintType) && AddContextInstruction != null)
                                     {
-                                        new1.DerivedValueHint.HintName += AddContextInstruction.ContextElementName.Name;
+                                        nodeInstruction.DerivedValueHint.HintName += AddContextInstruction.ContextElementName.Name;
                                     }
                                     // Two unresolved hints with the same key make Add throw.
-                                    unresolvedHints.Add(new1.DerivedValueHint.HintName, new1);
+                                    unresolvedHints.Add(nodeInstruction.DerivedValueHint.HintName, nodeInstruction);
                                 }
                             }
                             break;

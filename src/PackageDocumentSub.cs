@@ -29,7 +29,7 @@ namespace EapXmlRepository
 
         public Dictionary<string, PackageDocumentSub> CreateDocumentSkeleton(XPathNavigator subDocNav, XPathNavigator reusableCompNav, string parentDefUri)
         {
-            string schemaName = null;
+            string schemaUri = null;
             if (subDocNav.MoveToAttribute(SubDocNameAttribute, PkgDescriptionDocDefaultUri))
             {
                 DocumentId = subDocNav.Value;
@@ -60,9 +60,9 @@ namespace EapXmlRepository
                     string validPrefix;
                     // The sub-document's default prefix and namespace come only from its main
                     // schema.
-                    CreatedXmlDoc.IntegrateSchemaIntoSet(this, schemaFile, rootElement, out validPrefix, out schemaName);
+                    CreatedXmlDoc.IntegrateSchemaIntoSet(this, schemaFile, rootElement, out validPrefix, out schemaUri);
                     defaultPrefix = validPrefix;
-                    defaultUri = schemaName;
+                    defaultUri = schemaUri;
                 }
 
                 foreach (string addSchema in additionalSchema)
@@ -96,9 +96,9 @@ namespace EapXmlRepository
 
                 if (rootElement != null)
                 {
-                    // schemaName stays null when no SchemaName was given, so the root name then
+                    // schemaUri stays null when no SchemaName was given, so the root name then
                     // has no namespace.
-                    var rootQName = new XmlQualifiedName(rootElement, schemaName);
+                    var rootQName = new XmlQualifiedName(rootElement, schemaUri);
                     ParticleTreeNode newTreeNode;
                     bool replacedRoot;
 
@@ -154,9 +154,9 @@ namespace EapXmlRepository
         /// Looks for ScopeElementName first, then JoinElementName. The URI is read only from the
         /// next sibling, and when absent the parent's default namespace is used.
         /// </summary>
-        private bool ContextIncomplete(XPathNavigator contextNav, string parentDefUri, out ContextNodeInstruction tmpInstruct)
+        private bool ContextIncomplete(XPathNavigator contextNav, string parentDefUri, out ContextNodeInstruction contextInstruct)
         {
-            tmpInstruct = null;
+            contextInstruct = null;
             XPathNavigator addNav = contextNav.CreateNavigator();
             bool hasScopeElement = addNav.MoveToChild(ValueNodeInstruction.ScopeElementNameElement, PkgDescriptionDocDefaultUri);
             if (!hasScopeElement)
@@ -166,8 +166,8 @@ namespace EapXmlRepository
 
             if (hasScopeElement)
             {
-                tmpInstruct = new ContextNodeInstruction { ContextElementAddType = addNav.LocalName };
-                string uriName = addNav.Value;
+                contextInstruct = new ContextNodeInstruction { ContextElementAddType = addNav.LocalName };
+                string elementName = addNav.Value;
                 string scopedUri = null;
                 if (addNav.MoveToNext())
                 {
@@ -187,7 +187,7 @@ namespace EapXmlRepository
 
                 var prefix = CreatedXmlDoc.NsMgr.LookupPrefix(scopedUri);
                 // The second argument here is a prefix looked up for the URI, not a namespace URI.
-                tmpInstruct.ContextElementName = new XmlQualifiedName(uriName, prefix);
+                contextInstruct.ContextElementName = new XmlQualifiedName(elementName, prefix);
             }
             return hasScopeElement;
         }

@@ -105,16 +105,16 @@ namespace EapXmlRepository
         /// from names. For node "Item" with contexts "A" and "B", a NodeName hint gets the key
         /// "ItemAB".
         /// </summary>
-        private void GeneratePackagerHint(ValueNodeInstruction di)
+        private void GeneratePackagerHint(ValueNodeInstruction parentInstruction)
         {
-            string tmpValue = di.QualifiedNodeName.Name;
+            string tmpValue = parentInstruction.QualifiedNodeName.Name;
             HintType = HintName;
 
             if (HintName.Equals(NodeNameHint))
             {
-                foreach (ContextNodeInstruction contextElementName in di.ContextInstructionList)
+                foreach (ContextNodeInstruction contextInstruction in parentInstruction.ContextInstructionList)
                 {
-                    tmpValue += contextElementName.ContextElementName.Name;
+                    tmpValue += contextInstruction.ContextElementName.Name;
                 }
             }
             else if (HintName.Equals(SubdocNodeNameHint))
