@@ -213,7 +213,6 @@ namespace EapXmlRepository
     public bool IsValueNode(ContextNodeInstruction testInstruction)
     {
       bool sameValueNode = true;
-      GetFirstInstructionNeedingContext();
       ContextNodeInstruction lastResolvedInstruction = GetLastResolvedInstruction();
 
       if (QualifiedNodeName != testInstruction.ContextElementName)
